@@ -1,0 +1,49 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+internal static class Program
+{
+    [DllImport("user32.dll")]
+    private static extern bool SetProcessDpiAwarenessContext(IntPtr value);
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        // The DPI call runs before any window or visual style setup, since awareness set after a
+        // window exists has no effect. On Windows versions without this export the call throws
+        // EntryPointNotFoundException, which is ignored so startup continues unaware.
+        try { SetProcessDpiAwarenessContext(new IntPtr(-4)); }
+        catch (EntryPointNotFoundException) { }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        var isQuality = Array.IndexOf(args, "--qa") >= 0;
+        var isSelfTest = Array.IndexOf(args, "--self-test") >= 0;
+        if (isSelfTest)
+        {
+            using (var window = new VelmelioWindow(true, true)) { window.VerifyContract(); }
+            return;
+        }
+        var mode = isQuality ? "QAInstance" : "Instance";
+        var name = "Local\\GarveDor.Desktop." + mode;
+        bool created;
+        using (var single = new Mutex(true, name, out created))
+        {
+            if (!created)
+            {
+                try
+                {
+                    var showEventName = "Local\\GarveDor.Desktop." + (isQuality ? "QAShow" : "Show");
+                    // A missing show event means the first copy has not created it yet, so the
+                    // second launch exits silently.
+                    using (var showEvent = EventWaitHandle.OpenExisting(showEventName)) { showEvent.Set(); }
+                }
+                catch (WaitHandleCannotBeOpenedException) { }
+                return;
+            }
+            try { using (var window = new VelmelioWindow(isQuality, false)) { Application.Run(window); } }
+            finally { single.ReleaseMutex(); }
+        }
+    }
+}
