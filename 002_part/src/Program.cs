@@ -11,6 +11,8 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
+        // Any unknown argument ends the process before a window or tray icon is created.
+        foreach (var argument in args) if (argument != "--qa" && argument != "--self-test") return;
         // The DPI call runs before any window or visual style setup, since awareness set after a
         // window exists has no effect. On Windows versions without this export the call throws
         // EntryPointNotFoundException, which is ignored so startup continues unaware.
