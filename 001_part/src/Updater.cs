@@ -366,7 +366,7 @@ internal static class Updater {
         } catch { selected = localRelease; target = local; }
         try {
             File.WriteAllText(Path.Combine(NativeRelease.Root, "last-update.json"), new JavaScriptSerializer().Serialize(new {
-                current = localRelease.VersionText, latest = selected.VersionText, hasUpdate = true, fileHash = selected.Hashes["GarveDor.App.exe"], manual = check, checkedAt = DateTime.UtcNow.ToString("o")
+                current = localRelease.VersionText, latest = selected.VersionText, hasUpdate = selected.Version > localRelease.Version, fileHash = selected.Hashes["GarveDor.App.exe"], manual = check, checkedAt = DateTime.UtcNow.ToString("o")
             }));
         } catch {}
         if (check) Signal(selected.Version > localRelease.Version ? "UpdateReady" : (networkChecked ? "UpdateCurrent" : "UpdateUnavailable"));
