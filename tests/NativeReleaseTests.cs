@@ -70,7 +70,7 @@ public class NativeReleaseTests
     public void StageZipRefusesAPackageWithAnotherHashOrOtherEntriesThanTheSixNames()
     {
         Assert.Equal("release-package-integrity", Assert.Throws<IOException>(() => Release(Package).StageZip(Package.Concat(new byte[] { 0 }).ToArray())).Message);
-        byte[] extra = Zip(NativeRelease.Names.Concat(new[] { "release.json" }));
+        byte[] extra = Zip(NativeRelease.Names.Concat(new[] { "copy/GarveDor.App.exe" }));
         Assert.Equal("release-entry-count", Assert.Throws<IOException>(() => Release(extra).StageZip(extra)).Message);
         byte[] moved = Zip(NativeRelease.Names.Select(name => name == "GarveDor.App.exe" ? "../" + name : name));
         Assert.Equal("release-entry", Assert.Throws<IOException>(() => Release(moved).StageZip(moved)).Message);
