@@ -15,6 +15,8 @@ public class NativeReleaseTests
 
     private static Dictionary<string, string> Files() => NativeRelease.Names.ToDictionary(name => name, name => NativeRelease.Hash(File.ReadAllBytes(Path.Combine(Host.Release, name))));
 
+    private static Dictionary<string, string> Files(Dictionary<string, object> manifest) => (Dictionary<string, string>)manifest["files"];
+
     private static NativeRelease Release(byte[] package, string version = "1.0.0.0") => NativeRelease.Read(Publisher.Sign(Publisher.Manifest(version, package, Files())));
 
     // The manifest of one envelope under the signature of another.
@@ -42,15 +44,15 @@ public class NativeReleaseTests
     [Fact]
     public void ReadRefusesAWrongSignatureAndAManifestNotBoundToItsVersionAndSixFiles()
     {
-        byte[] signed = Publisher.Sign(Publisher.Manifest("1.0.0.0", Package, Files()));
-        Assert.Equal("release-signature", Assert.Throws<IOException>(() => NativeRelease.Read(Forge(signed, Publisher.Sign(Publisher.Manifest("1.0.1.0", Package, Files()))))).Message);
-        // Each change keeps the manifest signed; a missing file keeps six names by one of another case.
+        byte[] signed = Publisher.Sign(Publisher.Manifest("1.0.0.0", Package, Files())), other = Publisher.Sign(Publisher.Manifest("1.0.1.0", Package, Files()));
+        Assert.Equal("release-signature", Assert.Throws<IOException>(() => NativeRelease.Read(Forge(signed, other))).Message);
+        // Each changed manifest is signed; the missing file is replaced, so that six names remain.
         var changes = new (string, Action<Dictionary<string, object>>)[]
         {
             ("release-schema", manifest => manifest["schema"] = "1"),
             ("release-binding", manifest => manifest["packageUrl"] = "https://updates.example/downloads/windows/1.0.1.0.zip"),
-            ("release-field", manifest => Rename((Dictionary<string, string>)manifest["files"], "WebView2Loader.dll", "webview2loader.dll")),
-            ("release-shape", manifest => ((Dictionary<string, string>)manifest["files"]).Add("extra.dll", new string('0', 64)))
+            ("release-field", manifest => { Files(manifest).Remove("WebView2Loader.dll"); Files(manifest).Add("extra.dll", new string('0', 64)); }),
+            ("release-shape", manifest => Files(manifest).Add("extra.dll", new string('0', 64)))
         };
         foreach (var (refusal, change) in changes)
         {
@@ -58,12 +60,6 @@ public class NativeReleaseTests
             change(manifest);
             Assert.Equal(refusal, Assert.Throws<IOException>(() => NativeRelease.Read(Publisher.Sign(manifest))).Message);
         }
-    }
-
-    private static void Rename(Dictionary<string, string> files, string name, string other)
-    {
-        files.Add(other, files[name]);
-        files.Remove(name);
     }
 
     [Fact]

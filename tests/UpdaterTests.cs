@@ -14,29 +14,29 @@ public class UpdaterTests
     private readonly string home = Host.Fresh();
     private string Root => Path.Combine(home, ".local", "share", "GarveDor", "Desktop");
 
-    // A copy of the release's six files, signed as version: an installed release.
-    private static string Install(string version, bool serve = false)
+    // A copy of the release's six files, one of them changed if named, signed as version: an
+    // installed release, or with serve the one that the server offers.
+    private static string Install(string version, bool serve = false, string? changed = null)
     {
         string folder = Host.Fresh();
         foreach (string name in NativeRelease.Names) File.Copy(Path.Combine(Host.Release, name), Path.Combine(folder, name));
+        if (changed != null) File.AppendAllText(Path.Combine(folder, changed), "\0");
         if (serve && Directory.Exists(Server)) Directory.Delete(Server, true);
         Publisher.Publish(folder, version, serve ? Server : null);
         return folder;
     }
 
-    private static string Staged(string root, string folder)
+    private string Staged(string folder)
     {
         NativeRelease release = NativeRelease.Local(folder);
-        return Path.Combine(root, "Releases", release.VersionText + "-" + release.Identity.Substring(0, 16));
+        return Path.Combine(Root, "Releases", release.VersionText + "-" + release.Identity.Substring(0, 16));
     }
 
     private int Update(string install, string arguments) => Host.Run(Path.Combine(install, "GarveDor.Updater.exe"), arguments, home);
 
-    private Dictionary<string, object> LastUpdate() => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(Root, "last-update.json")));
-
     private void AssertLastUpdate(string current, string latest, bool hasUpdate, bool manual)
     {
-        var values = LastUpdate();
+        var values = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(Root, "last-update.json")));
         Assert.Equal(new object[] { current, latest, hasUpdate, manual }, new[] { values["current"], values["latest"], values["hasUpdate"], values["manual"] });
     }
 
@@ -45,7 +45,7 @@ public class UpdaterTests
     {
         string install = Install("1.0.0.0"), served = Install("1.0.1.0", serve: true);
         Assert.Equal(0, Update(install, "--check-only"));
-        string staged = Staged(Root, served);
+        string staged = Staged(served);
         Assert.Equal(NativeRelease.Names.Concat(new[] { "release.json" }).OrderBy(name => name), Directory.GetFiles(staged).Select(Path.GetFileName).OrderBy(name => name));
         Assert.Equal(File.ReadAllBytes(Index), File.ReadAllBytes(Path.Combine(Root, "latest-release.json")));
         AssertLastUpdate("1.0.0.0", "1.0.1.0", true, true);
@@ -76,13 +76,13 @@ public class UpdaterTests
         byte[] pointer = File.ReadAllBytes(Path.Combine(Root, "latest-release.json"));
         File.Delete(Index);
         Assert.Equal(0, Update(install, ""));
-        Assert.True(Host.Launched(Path.Combine(Staged(Root, served), "GarveDor.App.exe")));
+        Assert.True(Host.Launched(Path.Combine(Staged(served), "GarveDor.App.exe")));
         AssertLastUpdate("1.0.0.0", "1.0.1.0", true, false);
         // --run-local neither reads the pointer nor the network, and leaves the newer pointer.
         string newest = Install("1.0.2.0", serve: true);
         Assert.Equal(0, Update(install, "--run-local"));
         Assert.True(Host.Launched(Path.Combine(install, "GarveDor.App.exe")));
-        Assert.False(Directory.Exists(Staged(Root, newest)));
+        Assert.False(Directory.Exists(Staged(newest)));
         Assert.Equal(pointer, File.ReadAllBytes(Path.Combine(Root, "latest-release.json")));
         AssertLastUpdate("1.0.0.0", "1.0.0.0", false, false);
     }
@@ -90,13 +90,9 @@ public class UpdaterTests
     [Fact]
     public void APlainStartHandsOverToTheSelectedReleasesOwnUpdater()
     {
-        string install = Install("1.0.0.0"), served = Host.Fresh();
-        foreach (string name in NativeRelease.Names) File.Copy(Path.Combine(Host.Release, name), Path.Combine(served, name));
-        using (var updater = new FileStream(Path.Combine(served, "GarveDor.Updater.exe"), FileMode.Append)) updater.WriteByte(0);
-        Directory.Delete(Server, true);
-        Publisher.Publish(served, "1.0.1.0", Server);
+        string install = Install("1.0.0.0"), served = Install("1.0.1.0", serve: true, changed: "GarveDor.Updater.exe");
         Assert.Equal(0, Update(install, ""));
-        Assert.True(Host.Launched(Path.Combine(Staged(Root, served), "GarveDor.App.exe")));
+        Assert.True(Host.Launched(Path.Combine(Staged(served), "GarveDor.App.exe")));
         // The staged updater ran with --run-local, from its own folder as the current release.
         AssertLastUpdate("1.0.1.0", "1.0.1.0", false, false);
     }
