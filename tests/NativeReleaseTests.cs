@@ -13,11 +13,9 @@ public class NativeReleaseTests
 {
     private static readonly byte[] Package = Publisher.Zip(Host.Release);
 
-    private static Dictionary<string, string> Files() => NativeRelease.Names.ToDictionary(name => name, name => NativeRelease.Hash(File.ReadAllBytes(Path.Combine(Host.Release, name))));
-
     private static Dictionary<string, string> Files(Dictionary<string, object> manifest) => (Dictionary<string, string>)manifest["files"];
 
-    private static NativeRelease Release(byte[] package, string version = "1.0.0.0") => NativeRelease.Read(Publisher.Sign(Publisher.Manifest(version, package, Files())));
+    private static NativeRelease Release(byte[] package, string version = "1.0.0.0") => NativeRelease.Read(Publisher.Sign(Publisher.Manifest(version, package, Publisher.Files(Host.Release))));
 
     // The manifest of one envelope under the signature of another.
     internal static byte[] Forge(byte[] manifestOf, byte[] signatureOf)
@@ -44,7 +42,7 @@ public class NativeReleaseTests
     [Fact]
     public void ReadRefusesAWrongSignatureAndAManifestNotBoundToItsVersionAndSixFiles()
     {
-        byte[] signed = Publisher.Sign(Publisher.Manifest("1.0.0.0", Package, Files())), other = Publisher.Sign(Publisher.Manifest("1.0.1.0", Package, Files()));
+        byte[] signed = Publisher.Sign(Publisher.Manifest("1.0.0.0", Package, Publisher.Files(Host.Release))), other = Publisher.Sign(Publisher.Manifest("1.0.1.0", Package, Publisher.Files(Host.Release)));
         Assert.Equal("release-signature", Assert.Throws<IOException>(() => NativeRelease.Read(Forge(signed, other))).Message);
         // Each changed manifest is signed; the missing file is replaced, so that six names remain.
         var changes = new (string, Action<Dictionary<string, object>>)[]
@@ -56,7 +54,7 @@ public class NativeReleaseTests
         };
         foreach (var (refusal, change) in changes)
         {
-            var manifest = Publisher.Manifest("1.0.0.0", Package, Files());
+            var manifest = Publisher.Manifest("1.0.0.0", Package, Publisher.Files(Host.Release));
             change(manifest);
             Assert.Equal(refusal, Assert.Throws<IOException>(() => NativeRelease.Read(Publisher.Sign(manifest))).Message);
         }

@@ -24,9 +24,7 @@ internal static class Publisher {
     // folder's release.json; with a server folder, also the zip and the index the server serves.
     internal static byte[] Publish(string folder, string version, string server) {
         byte[] zip = Zip(folder);
-        var files = new Dictionary<string, string>();
-        foreach (string name in NativeRelease.Names) files.Add(name, NativeRelease.Hash(File.ReadAllBytes(Path.Combine(folder, name))));
-        byte[] envelope = Sign(Manifest(version, zip, files));
+        byte[] envelope = Sign(Manifest(version, zip, Files(folder)));
         File.WriteAllBytes(Path.Combine(folder, "release.json"), envelope);
         if (server != null) {
             string downloads = Path.Combine(server, "downloads");
@@ -49,6 +47,12 @@ internal static class Publisher {
             }
             return output.ToArray();
         }
+    }
+
+    internal static Dictionary<string, string> Files(string folder) {
+        var files = new Dictionary<string, string>();
+        foreach (string name in NativeRelease.Names) files.Add(name, NativeRelease.Hash(File.ReadAllBytes(Path.Combine(folder, name))));
+        return files;
     }
 
     internal static Dictionary<string, object> Manifest(string version, byte[] zip, Dictionary<string, string> files) {

@@ -1,6 +1,8 @@
 /* Stand-in for the two kernel32.dll entry points that NativeRelease calls, for Mono on Linux,
    where kernel32.dll does not exist. Both do the real work. Strings cross as UTF-16, since the
-   P/Invokes use CharSet.Unicode, and are converted to the file system's UTF-8 with iconv. */
+   P/Invokes use CharSet.Unicode, and are converted to the file system's UTF-8 with iconv.
+   Mono's own configuration maps kernel32.dll to the running program (__Internal), so this
+   library is preloaded: LD_PRELOAD=libkernel32.so, found through LD_LIBRARY_PATH. */
 #include <iconv.h>
 #include <limits.h>
 #include <stdint.h>
