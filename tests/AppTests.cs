@@ -52,7 +52,10 @@ public class AppTests
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         Assert.True(Host.Until(() => File.Exists(Path.Combine(Profile, "startup-error.txt"))));
-        On(window!, () => { foreach (Form message in Application.OpenForms.Cast<Form>().Where(form => form != window).ToList()) message.Close(); });
+        // The error file is written just before the message opens, so the message is waited for.
+        Form? message = null;
+        Assert.True(Host.Until(() => (message = On(window!, () => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != window))) != null));
+        On(window!, message!.Close);
         return window!;
     }
 

@@ -30,9 +30,12 @@ typedef struct { intptr_t hdc; } PaintStruct;
 /* Calls XplatUI's PaintEventStart (pevent NULL) or PaintEventEnd for the client area of window. */
 static MonoObject *paint_event(const char *name, intptr_t window, MonoObject *pevent)
 {
-    void *image = mono_image_loaded("System.Windows.Forms");
-    void *xplatui = mono_class_from_name(image, "System.Windows.Forms", "XplatUI");
-    void *message_class = mono_class_from_name(image, "System.Windows.Forms", "Message");
+    static void *xplatui, *message_class;
+    if (!xplatui) {
+        void *image = mono_image_loaded("System.Windows.Forms");
+        xplatui = mono_class_from_name(image, "System.Windows.Forms", "XplatUI");
+        message_class = mono_class_from_name(image, "System.Windows.Forms", "Message");
+    }
     MonoObject *message = mono_object_new(mono_domain_get(), message_class);
     int paint = 15, client = 1;
     mono_field_set_value(message, mono_class_get_field_from_name(message_class, "hwnd"), &window);
