@@ -20,31 +20,28 @@ internal static class Program
         catch (EntryPointNotFoundException) { }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var isQuality = Array.IndexOf(args, "--qa") >= 0;
+        var isQa = Array.IndexOf(args, "--qa") >= 0;
         var isSelfTest = Array.IndexOf(args, "--self-test") >= 0;
         if (isSelfTest)
         {
             using (var window = new VelmelioWindow(true, true)) { window.VerifyContract(); }
             return;
         }
-        var mode = isQuality ? "QAInstance" : "Instance";
-        var name = "Local\\GarveDor.Desktop." + mode;
         bool created;
-        using (var single = new Mutex(true, name, out created))
+        using (var single = new Mutex(true, "Local\\GarveDor.Desktop." + (isQa ? "QAInstance" : "Instance"), out created))
         {
             if (!created)
             {
                 try
                 {
-                    var showEventName = "Local\\GarveDor.Desktop." + (isQuality ? "QAShow" : "Show");
                     // A missing show event means the first copy has not created it yet, so the
                     // second launch exits silently.
-                    using (var showEvent = EventWaitHandle.OpenExisting(showEventName)) { showEvent.Set(); }
+                    using (var showEvent = EventWaitHandle.OpenExisting("Local\\GarveDor.Desktop." + (isQa ? "QAShow" : "Show"))) { showEvent.Set(); }
                 }
                 catch (WaitHandleCannotBeOpenedException) { }
                 return;
             }
-            try { using (var window = new VelmelioWindow(isQuality, false)) { Application.Run(window); } }
+            try { using (var window = new VelmelioWindow(isQa, false)) { Application.Run(window); } }
             finally { single.ReleaseMutex(); }
         }
     }
