@@ -42,7 +42,7 @@ internal sealed class VelmelioWindow : Form
         qa = qaMode;
         testMode = selfTest;
         string product = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarveDor", "Desktop");
-        DirectoryInfo? location = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!);
+        DirectoryInfo location = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!);
         // When run from a folder under "Releases", the profile sits beside that folder so it stays
         // the same across updates.
         if (location.Parent != null && location.Parent.Name == "Releases" && location.Parent.Parent != null)
@@ -344,7 +344,6 @@ internal sealed class VelmelioWindow : Form
 
     private async Task InitializeWeb()
     {
-        EventHandler<CoreWebView2WebMessageReceivedEventArgs>? webMessage = null;
         try
         {
             Directory.CreateDirectory(profile);
@@ -359,7 +358,7 @@ internal sealed class VelmelioWindow : Form
             using Stream script = Assembly.GetExecutingAssembly().GetManifestResourceStream("velmelio.bootstrap")!;
             using StreamReader reader = new(script);
             await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(reader.ReadToEnd());
-            webMessage = (_, e) =>
+            web.CoreWebView2.WebMessageReceived += (_, e) =>
             {
                 // Messages are taken only from the exact app page over https on its default port.
                 // Anything else, and any other shape of message, is ignored.
@@ -374,7 +373,6 @@ internal sealed class VelmelioWindow : Form
                 }
                 catch (ArgumentException) { }
             };
-            web.CoreWebView2.WebMessageReceived += webMessage;
             // Pop-ups never open inside the app. User-initiated http or https links go to the
             // default browser, and all others are dropped.
             web.CoreWebView2.NewWindowRequested += (_, e) =>
