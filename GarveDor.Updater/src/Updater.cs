@@ -319,8 +319,7 @@ internal static class Updater {
         Mutex mutex; if (Mutex.TryOpenExisting(@"Local\GarveDor.Desktop.Instance", out mutex)) { mutex.Dispose(); return true; } return false;
     }
     private static void Launch(string file, string args) {
-        var start = new ProcessStartInfo(file, args) { WorkingDirectory = Path.GetDirectoryName(file), UseShellExecute = true };
-        Process.Start(start);
+        Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = Path.GetDirectoryName(file), UseShellExecute = true });
     }
 
     [STAThread]
